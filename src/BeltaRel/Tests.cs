@@ -312,6 +312,56 @@ namespace BeltaRel
                 // busy flag and re-enable the canvas.
                 using (ViewerWindow viewer=new ViewerWindow(null, true)) { viewer.Show(); Application.DoEvents(); viewer.LoadPath(original); System.Threading.Tasks.Task work=(System.Threading.Tasks.Task)typeof(ViewerWindow).GetMethod("RemoveBackground",BindingFlags.NonPublic|BindingFlags.Instance).Invoke(viewer,null); CancellationTokenSource cancellation=(CancellationTokenSource)typeof(ViewerWindow).GetField("removeCancel",BindingFlags.NonPublic|BindingFlags.Instance).GetValue(viewer); cancellation.Cancel(); Wait(work); Check(!viewer.Canvas.Document.Dirty,"AI cancellation preserves document"); Check(!(bool)typeof(ViewerWindow).GetField("removing",BindingFlags.NonPublic|BindingFlags.Instance).GetValue(viewer) && viewer.Canvas.Enabled,"AI cancellation unlocks UI"); viewer.Close(); }
 
+                // Renamed copies into a folder and into one ZIP; a second run into the same folder
+                // is refused rather than overwriting.
+                string copies = Path.Combine(root, "copies");
+                Directory.CreateDirectory(copies);
+                string[] batch = { original, lamp };
+                BatchFiles.Save(batch, "item", 9, copies, false);
+                Check(File.Exists(Path.Combine(copies, "item09.png")) && File.ReadAllBytes(Path.Combine(copies, "item10.jpg")).SequenceEqual(File.ReadAllBytes(lamp)), "batch renamed copies");
+                Fails(() => BatchFiles.Save(batch, "item", 9, copies, false), "batch copy never overwrites");
+                string zip = Path.Combine(root, "renamed.zip");
+                BatchFiles.Save(batch, "item", 1, zip, true);
+                using (var archive = System.IO.Compression.ZipFile.OpenRead(zip))
+                    Check(archive.Entries.Select(e => e.FullName).SequenceEqual(new[] { "item01.png", "item02.jpg" }), "batch ZIP entries");
+
+                // Vertical join keeps each capture at its own size, left-aligned on white; a joined
+                // size past 25,000 px is refused.
+                using (Bitmap red = new Bitmap(30, 20), blue = new Bitmap(50, 10))
+                {
+                    using (Graphics g = Graphics.FromImage(red)) g.Clear(Color.Red);
+                    using (Graphics g = Graphics.FromImage(blue)) g.Clear(Color.Blue);
+                    using (Bitmap merged = SolreNia.CaptureJoin.Merge(new[] { red, blue }, false, 5))
+                        Check(merged.Size == new Size(50, 35) && merged.GetPixel(0, 0).R == 255 && merged.GetPixel(40, 5).ToArgb() == Color.White.ToArgb() && merged.GetPixel(0, 25).B == 255, "capture join layout");
+                    Fails(() => SolreNia.CaptureJoin.Merge(new[] { red, blue }, true, 25000), "capture join size refused");
+                }
+
+                // Two frames of one page, the second scrolled by 37 rows: the shift is found and the
+                // join grows by exactly that; an unrelated frame gives -1.
+                using (Bitmap page = new Bitmap(120, 400))
+                {
+                    for (int y = 0; y < 400; y++) for (int x = 0; x < 120; x++) page.SetPixel(x, y, Color.FromArgb((x * 7 + y * 13) % 256, y * y % 256, x * y % 256));
+                    using (Bitmap top = page.Clone(new Rectangle(0, 0, 120, 200), PixelFormat.Format32bppArgb), scrolled = page.Clone(new Rectangle(0, 37, 120, 200), PixelFormat.Format32bppArgb), other = new Bitmap(120, 200))
+                    {
+                        Check(WeldeLio.ScrollCapture.FindShift(top, scrolled) == 37, "scroll shift found");
+                        using (Bitmap joined = WeldeLio.ScrollCapture.Append(top, scrolled, 37))
+                            Check(joined.Height == 237 && joined.GetPixel(60, 230) == page.GetPixel(60, 230), "scroll frames appended");
+                        Check(WeldeLio.ScrollCapture.FindShift(top, other) == -1, "unrelated frames rejected");
+                    }
+                }
+
+                // The viewer runs background removal as a second process of this exe: a cut-out PNG
+                // on success, exit code 1 and the message in the error file on a bad input.
+                string cutFile = Path.Combine(root, "cut.png"), errorFile = Path.Combine(root, "error.txt");
+                Func<string, int> helper = input =>
+                {
+                    using (var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath, "--remove-background \"" + input + "\" \"" + cutFile + "\" \"" + errorFile + "\"") { UseShellExecute = false }))
+                    { process.WaitForExit(); return process.ExitCode; }
+                };
+                Check(helper(lamp) == 0, "background helper exit code");
+                using (Bitmap cut = Engine.Load(cutFile)) Check(cut.GetPixel(10, 10).A < 30 && cut.GetPixel(360, 140).A > 220, "background helper process");
+                Check(helper(bad) == 1 && File.ReadAllText(errorFile).Length > 0, "background helper error file");
+
                 Check(File.ReadAllBytes(original).SequenceEqual(sourceBytes), "source byte-for-byte unchanged");
                 File.WriteAllText(Path.Combine(folder, "result.txt"), "PASS: " + count + " checks; dimensions, padding/crop, actual byte limits, filename validation, cancellation, preservation, UI conversion/export.");
             }

@@ -79,14 +79,14 @@ internal sealed class ViewerWindow : SolreNia.SlimForm
         stylePath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BeltaRel","style.txt");
         var title=new Panel{Dock=DockStyle.Top,Height=78,Padding=new Padding(20,4,12,4)}; title.Controls.Add(new Label{Text="세움 이미지툴",Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft,Font=new Font(Font.FontFamily,21F,FontStyle.Bold)}); title.Controls.Add(new PromoPanel{Width=350});
         menu.Dock=DockStyle.Top; menu.GripStyle=ToolStripGripStyle.Hidden; menu.AutoSize=false; menu.Height=72; menu.Padding=new Padding(10,4,6,4); menu.ImageScalingSize=new Size(24,24); menu.CanOverflow=true;
-        Command("새 캡쳐",0,CaptureNew); Command("추가 캡쳐",0,JoinCaptures);
+        Command("새 캡쳐",0,()=>CaptureNew(false)); Command("스크롤 캡쳐",0,()=>CaptureNew(true)); Command("추가 캡쳐",0,JoinCaptures);
         var file=Group("파일",0);
         Item(file,"이미지 열기…  Ctrl+O",OpenDialog); Item(file,"다른 이름으로 저장…  Ctrl+Shift+S",()=>Save()); Item(file,"이미지 복사",Copy); Item(file,"연결 프로그램 설정 안내",()=>MessageBox.Show(this,"탐색기에서 사진을 우클릭 → 연결 프로그램 → 다른 앱 선택 → 세움 이미지툴을 선택하세요.\n항상 이 앱 사용을 선택하면 사진 더블클릭으로 열립니다.\n지원: JPG · JPEG · PNG · BMP · WebP. 움직이는 WebP는 첫 장을 편집합니다. 기본 앱은 자동으로 바꾸지 않습니다.","이미지 연결")); Item(file,"AI 엔진·오픈소스 안내",()=>Process.Start(new ProcessStartInfo(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"ai","AI-README.txt")){UseShellExecute=true})); Item(file,"편집 프로젝트 열기…",()=>Compose(true)); Item(file,"현재 이미지 ZIP 저장…",SaveZip);
         var view=Group("보기",1);
         Item(view,"창에 맞춤",()=>Canvas.Fit()); Item(view,"원본 크기 (100%)",()=>Canvas.Actual()); Item(view,"확대 +",()=>Canvas.Zoom(1.2F)); Item(view,"축소 −",()=>Canvas.Zoom(1/1.2F)); Item(view,"전체 화면 / 돌아가기  F11",FullScreen);
         Command("이전",2,()=>Navigate(-1)); Command("다음",3,()=>Navigate(1));
         var edit=Group("편집",4);
-        Item(edit,"이동 / 선택 해제",()=>SetTool(ViewerTool.Move)); Item(edit,"크기 조정…",ResizeImage); Item(edit,"자르기 · 영역 드래그",()=>SetTool(ViewerTool.Crop)); Item(edit,"텍스트 · 이미지 합성 편집…",()=>Compose(false)); Item(edit,"좌우 반전",()=>Flip(true)); Item(edit,"상하 반전",()=>Flip(false)); Item(edit,"배경색 · 테두리…",()=>Compose(false)); Item(edit,"모자이크 · 영역 드래그",()=>SetTool(ViewerTool.Mosaic));
+        Item(edit,"이동 / 선택 해제",()=>SetTool(ViewerTool.Move)); Item(edit,"크기 조정…",ResizeImage); Item(edit,"자르기 · 영역 드래그",()=>SetTool(ViewerTool.Crop)); Item(edit,"텍스트 넣기…",TextInput); Item(edit,"텍스트 · 이미지 합성 편집…",()=>Compose(false)); Item(edit,"좌우 반전",()=>Flip(true)); Item(edit,"상하 반전",()=>Flip(false)); Item(edit,"배경색 · 테두리…",()=>Compose(false)); Item(edit,"모자이크 · 영역 드래그",()=>SetTool(ViewerTool.Mosaic));
         Item(edit,"오른쪽으로 90° 회전",()=>Change(d=>d.Rotate(true))); Item(edit,"왼쪽으로 90° 회전",()=>Change(d=>d.Rotate(false)));
         var remove=Group("배경 제거",4); Item(remove,"AI 자동 배경 제거…",async()=>await RemoveBackground()); Item(remove,"직접 지우기·복원…",()=>{if(Canvas.Document==null)return;using(var c=new CutoutEditor(Canvas.Document.Image,Canvas.Document.Image)){if(c.ShowDialog(this)==DialogResult.OK)Canvas.Document.Replace(c.Export());}});
         var sticker=Group("이모티콘",5); for(int i=0;i<3;i++){int k=i;Item(sticker,new[]{"웃는 얼굴","하트","별"}[i],()=>Sticker(k));}
@@ -238,8 +238,8 @@ internal sealed class ViewerWindow : SolreNia.SlimForm
     /// 750. The result is clamped to the box range 1 to 30000.
     /// </summary>
     private void ResizeImage(){if(Canvas.Document==null)return;using var d=Dialog("크기 조정",380,240);var before=Canvas.Document.Image.Size;var w=Number(d,"가로(px)",20,24,1,30000,before.Width);var h=Number(d,"세로(px)",20,70,1,30000,before.Height);var aspect=new CheckBox{Left=20,Top=115,Width=300,Text="원본 종횡비 유지",Checked=true};d.Controls.Add(aspect);bool updating=false;w.ValueChanged+=(_,__)=>{if(!updating&&aspect.Checked){updating=true;h.Value=Math.Max(1,Math.Min(30000,Math.Round(w.Value*before.Height/before.Width)));updating=false;}};h.ValueChanged+=(_,__)=>{if(!updating&&aspect.Checked){updating=true;w.Value=Math.Max(1,Math.Min(30000,Math.Round(h.Value*before.Width/before.Height)));updating=false;}};if(d.ShowDialog(this)==DialogResult.OK)Change(doc=>doc.ResizeImage((int)w.Value,(int)h.Value));}
-    private static Form Dialog(string title,int w,int h){var d=new Form{Text=title,ClientSize=new Size(w,h),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,Font=new Font("맑은 고딕",10F)};var ok=new Button{Text="확인",DialogResult=DialogResult.OK,Left=w-190,Top=h-48,Width=80,Height=30};var cancel=new Button{Text="취소",DialogResult=DialogResult.Cancel,Left=w-100,Top=h-48,Width=80,Height=30};d.Controls.Add(ok);d.Controls.Add(cancel);d.AcceptButton=ok;d.CancelButton=cancel;return d;}
-    private static NumericUpDown Number(Form d,string label,int x,int y,int min,int max,decimal value){d.Controls.Add(new Label{Text=label,Left=x,Top=y+4,Width=110});var n=new NumericUpDown{Left=x+115,Top=y,Width=90,Minimum=min,Maximum=max,Value=value};d.Controls.Add(n);return n;}
+    internal static Form Dialog(string title,int w,int h){var d=new Form{Text=title,ClientSize=new Size(w,h),StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,Font=new Font("맑은 고딕",10F)};var ok=new Button{Text="확인",DialogResult=DialogResult.OK,Left=w-190,Top=h-48,Width=80,Height=30};var cancel=new Button{Text="취소",DialogResult=DialogResult.Cancel,Left=w-100,Top=h-48,Width=80,Height=30};d.Controls.Add(ok);d.Controls.Add(cancel);d.AcceptButton=ok;d.CancelButton=cancel;return d;}
+    internal static NumericUpDown Number(Form d,string label,int x,int y,int min,int max,decimal value){d.Controls.Add(new Label{Text=label,Left=x,Top=y+4,Width=110});var n=new NumericUpDown{Left=x+115,Top=y,Width=90,Minimum=min,Maximum=max,Value=value};d.Controls.Add(n);return n;}
     private bool Save()
     {
         if(Canvas.Document==null)return false;
@@ -252,12 +252,15 @@ internal sealed class ViewerWindow : SolreNia.SlimForm
         try{bool jpg=Path.GetExtension(dialog.FileName).Equals(".jpg",StringComparison.OrdinalIgnoreCase)||Path.GetExtension(dialog.FileName).Equals(".jpeg",StringComparison.OrdinalIgnoreCase);if(!jpg&&!Path.GetExtension(dialog.FileName).Equals(".png",StringComparison.OrdinalIgnoreCase))throw new Exception("PNG 또는 JPG 확장자로 저장하세요.");Canvas.Document.Save(dialog.FileName,jpg);RefreshInfo();return true;}
         catch(Exception e){MessageBox.Show(this,e.Message,"저장 실패");return false;}
     }
-    private async void CaptureNew()
+    private async void CaptureNew(bool scroll)
     {
         if(captureBusy||removing||!CanLeave())return;captureBusy=true;menu.Enabled=false;Canvas.Enabled=false;AllowDrop=false;
         // The capture is copied into a new Bitmap because the returned image is disposed by the
         // using statement.
-        try{using var image=await SolreNia.CaptureJoin.Region(this);if(image!=null)InstallCapture(new Bitmap(image));}
+        // A scroll capture is already a bitmap of its own, so it is installed as it is, and its note
+        // says why the scrolling stopped.
+        try{if(scroll){var result=await SolreNia.CaptureJoin.Scroll(this);if(result!=null){InstallCapture(result.Image);status.Text=result.Note;}}
+            else{using var image=await SolreNia.CaptureJoin.Region(this);if(image!=null)InstallCapture(new Bitmap(image));}}
         catch(Exception e){MessageBox.Show(this,e.Message,"캡쳐 실패");}
         finally{captureBusy=false;menu.Enabled=true;Canvas.Enabled=true;AllowDrop=true;}
     }
@@ -270,7 +273,7 @@ internal sealed class ViewerWindow : SolreNia.SlimForm
     }
     private void JoinCaptures()
     {
-        if(captureBusy||removing)return;using var join=new SolreNia.CaptureOverlayWindow(Canvas.Document?.Image);
+        if(captureBusy||removing)return;using var join=new SolreNia.CaptureJoinWindow(Canvas.Document?.Image);
         // Result is cleared after it is installed, since the canvas now owns that bitmap and
         // disposing the window must not touch it.
         if(join.ShowDialog(this)==DialogResult.OK&&join.Result!=null){InstallCapture(join.Result);join.Result=null;}

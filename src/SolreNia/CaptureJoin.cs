@@ -48,7 +48,19 @@ internal static class CaptureJoin
     }
 
     // 방해 창을 잠시 숨긴 뒤 영역 선택기(멀티모니터 지원)로 화면의 임의 영역을 캡쳐한다.
-    public static async Task<Bitmap?> Region(Form window)
+    public static Task<Bitmap?> Region(Form window) =>
+        Region<Bitmap>(window, CaptureMode.Region, (capture, selection, _) => Task.FromResult(capture.Clone(selection, PixelFormat.Format32bppArgb)));
+
+    // 스크롤 캡쳐: 같은 선택기로 영역을 고른 뒤, 창을 숨긴 채 그 화면 영역(화면 좌표)을 스크롤하며 잇는다.
+    public static Task<ScrollResult?> Scroll(Form window) =>
+        Region<ScrollResult>(window, CaptureMode.Scroll, (_, selection, desktop) => ScrollCapture.Run(new Rectangle(selection.X + desktop.X, selection.Y + desktop.Y, selection.Width, selection.Height)));
+
+    /// <summary>
+    /// Hides the windows, lets the user pick an area on a snapshot of the desktop, and hands the
+    /// snapshot, the selection (snapshot coordinates) and the desktop bounds to take while the
+    /// windows are still hidden.
+    /// </summary>
+    private static async Task<T?> Region<T>(Form window, CaptureMode mode, Func<Bitmap, Rectangle, Rectangle, Task<T>> take) where T : class
     {
         var hidden = new List<Form>();
         // Walks the owner chain so every visible ancestor is hidden too, not only this window.
@@ -66,10 +78,10 @@ internal static class CaptureJoin
             if ((long)bounds.Width * bounds.Height > 64000000L)
                 throw new InvalidOperationException("전체 화면이 너무 큽니다. 연결된 화면 수 또는 해상도를 줄여주세요.");
             using var capture = Native.Grab(bounds);
-            using var picker = new SelectionForm(capture, bounds, CaptureMode.Region, Size.Empty, Color.FromArgb(36, 99, 235), new List<WindowRegion>());
-            // Cancelling returns null and leaves the list untouched; the clone keeps only the
-            // selected area so the full-screen grab can be disposed.
-            return picker.ShowDialog() != DialogResult.OK ? null : capture.Clone(picker.Selection, PixelFormat.Format32bppArgb);
+            using var picker = new SelectionForm(capture, bounds, mode, Size.Empty, Color.FromArgb(36, 99, 235), new List<WindowRegion>());
+            // Cancelling returns null and leaves the list untouched; take copies what it keeps, so
+            // the full-screen grab can be disposed.
+            return picker.ShowDialog() != DialogResult.OK ? null : await take(capture, picker.Selection, bounds);
         }
         finally
         {
