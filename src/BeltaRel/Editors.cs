@@ -37,16 +37,17 @@ namespace BeltaRel
    // that exist; an empty intersection returns before LockBits.
    var bounds=Rectangle.Intersect(new Rectangle(cx-radius,cy-radius,radius*2+1,radius*2+1),new Rectangle(0,0,Result.Width,Result.Height));
    if(bounds.Width==0||bounds.Height==0)return;
-   // Brush pixels only - never a whole-image operation, so editing stays light.
-   var data=Result.LockBits(bounds,ImageLockMode.ReadWrite,PixelFormat.Format32bppArgb);
+   // The whole bitmap is locked, because Mono's libgdiplus writes a locked sub-rectangle back at
+   // the top-left; only the brush rows are copied out and back, so editing stays light.
+   var data=Result.LockBits(new Rectangle(0,0,Result.Width,Result.Height),ImageLockMode.ReadWrite,PixelFormat.Format32bppArgb);
    try
    {
     int stride=data.Stride;var row=new byte[bounds.Width*4];
     for(int y=0;y<bounds.Height;y++)
     {
-     // Each row is copied out and back so the loop works on managed bytes; Scan0 plus y*stride
-     // allows for any row padding.
-     IntPtr p=IntPtr.Add(data.Scan0,y*stride);Marshal.Copy(p,row,0,row.Length);
+     // Each row is copied out and back so the loop works on managed bytes; the row offset uses
+     // the stride, which allows for any row padding.
+     IntPtr p=IntPtr.Add(data.Scan0,(bounds.Y+y)*stride+bounds.X*4);Marshal.Copy(p,row,0,row.Length);
      for(int x=0;x<bounds.Width;x++)
      {
       // Pixels outside the circle are skipped, so the square lock region yields a round brush;

@@ -105,7 +105,12 @@ namespace BeltaRel
                         using (Bitmap shot = new Bitmap(editor.Width, editor.Height)) { editor.DrawToBitmap(shot, new Rectangle(0, 0, editor.Width, editor.Height)); shot.Save(Path.Combine(folder, "cutout-editor.png")); }
                         // Restore paints source alpha back and erase clears it, both applied at
                         // (10,10), a pixel the background removal made transparent.
-                        editor.Canvas.BrushSize = 30; editor.Canvas.Restore = true; editor.Canvas.BrushAt(10, 10);
+                        editor.Canvas.BrushSize = 30; editor.Canvas.Restore = true;
+                        // A stroke on the lamp must leave the rest of the picture alone, the
+                        // transparent corner included.
+                        editor.Canvas.BrushAt(360, 140);
+                        Check(editor.Canvas.Result.GetPixel(5, 5).A < 30, "brush touches only its own pixels");
+                        editor.Canvas.BrushAt(10, 10);
                         Check(editor.Canvas.Result.GetPixel(10, 10).A == 255, "restore brush source alpha");
                         editor.Canvas.Restore = false; editor.Canvas.BrushAt(10, 10);
                         Check(editor.Canvas.Result.GetPixel(10, 10).A == 0, "erase brush alpha");
