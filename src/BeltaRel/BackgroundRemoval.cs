@@ -37,11 +37,10 @@ namespace BeltaRel
    for(int y=0;y<Side;y++)for(int x=0;x<Side;x++)
    {
     int a=(sy0[y]*width+sx0[x])*4,b=(sy0[y]*width+sx1[x])*4,c=(sy1[y]*width+sx0[x])*4,d=(sy1[y]*width+sx1[x])*4;
-    // Planes are R, G, B while the bytes are B, G, R, A; transparent parts are seen as white
-    // so leftover colour under alpha 0 does not look like an object to the model.
+    // Planes are R, G, B while the bytes are B, G, R, A.
     for(int k=0;k<3;k++)
     {
-     float p0=Over(pixels,a,2-k),p1=Over(pixels,b,2-k),p2=Over(pixels,c,2-k),p3=Over(pixels,d,2-k),top=p0+(p1-p0)*sxt[x],bottom=p2+(p3-p2)*sxt[x];
+     float p0=pixels[a+2-k],p1=pixels[b+2-k],p2=pixels[c+2-k],p3=pixels[d+2-k],top=p0+(p1-p0)*sxt[x],bottom=p2+(p3-p2)*sxt[x];
      planes[k*Side*Side+y*Side+x]=(top+(bottom-top)*syt[y]-128)/256;
     }
    }
@@ -53,9 +52,7 @@ namespace BeltaRel
    for(int y=0;y<height;y++)for(int x=0;x<width;x++)
    {
     float m0=mask[my0[y]*Side+mx0[x]],m1=mask[my0[y]*Side+mx1[x]],m2=mask[my1[y]*Side+mx0[x]],m3=mask[my1[y]*Side+mx1[x]],top=m0+(m1-m0)*mxt[x],bottom=m2+(m3-m2)*mxt[x];
-    // The source alpha is multiplied in so a part that was already transparent stays so; for
-    // an opaque picture this is plain mask × 255.
-    int i=(y*width+x)*4;pixels[i+3]=(byte)(Math.Max(0,Math.Min(1,top+(bottom-top)*myt[y]))*pixels[i+3]+0.5f);
+    pixels[(y*width+x)*4+3]=(byte)(Math.Max(0,Math.Min(1,top+(bottom-top)*myt[y]))*255+0.5f);
    }
    var result=new Bitmap(width,height,PixelFormat.Format32bppArgb);
    var data=result.LockBits(new Rectangle(0,0,width,height),ImageLockMode.WriteOnly,PixelFormat.Format32bppArgb);
@@ -63,10 +60,6 @@ namespace BeltaRel
    finally{result.UnlockBits(data);}
    return result;
   }
-  /// <summary>
-  /// One colour channel composited over white: alpha 255 keeps the byte, alpha 0 gives 255.
-  /// </summary>
-  static float Over(byte[] p,int i,int channel)=>p[i+channel]+(255-p[i+channel])*(255-p[i+3])/255f;
   /// <summary>
   /// Bilinear taps along one axis, computed once per column or row instead of once per pixel:
   /// destination pixel centres map onto the source grid and clamp at the edges, so the border

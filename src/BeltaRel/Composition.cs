@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.IO;
 using System.Windows.Forms;
-using System.Xml;
 using System.Xml.Serialization;
 namespace BeltaRel
 {
@@ -49,9 +48,6 @@ namespace BeltaRel
   public CompositionEditor(CompositionProject project)
   {
    Project=project;
-   // Every stored picture is decoded once up front: a damaged project then fails here, where the
-   // menu's Guard shows the message, and not on every paint.
-   try{if(project.Picture!=null)Decode(project.Picture);foreach(var l in project.Layers)if(l.Picture!=null)Decode(l.Picture);}catch{foreach(var b in pictures.Values)b.Dispose();throw;}
    Text="텍스트 · 이미지 합성 편집";ClientSize=new Size(1000,720);MinimumSize=new Size(760,520);StartPosition=FormStartPosition.CenterParent;Font=new Font("맑은 고딕",10);BackColor=Color.White;
    canvas=new Surface(this);
    var tools=new FlowLayoutPanel{Dock=DockStyle.Top,AutoSize=true,Padding=new Padding(12)};
@@ -60,7 +56,7 @@ namespace BeltaRel
    Tool("배경색",()=>{using(var d=new ColorDialog{Color=Color.FromArgb(Project.Background)})if(d.ShowDialog(this)==DialogResult.OK){Project.Background=d.Color.ToArgb();canvas.Invalidate();}});
    Tool("테두리",()=>{string? none=null;decimal width=Project.Border;var color=Color.FromArgb(Project.BorderColor);if(Ask("테두리","두께(px)",ref none,ref width,0,200,ref color)){Project.Border=(int)width;Project.BorderColor=color.ToArgb();canvas.Invalidate();}});
    Tool("프로젝트 저장",SaveProject);
-   var actions=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=76,Padding=new Padding(12)};var ok=new Button{Text="적용",DialogResult=DialogResult.OK,Size=new Size(100,36)};var cancel=new Button{Text="취소",DialogResult=DialogResult.Cancel,Size=new Size(100,36)};actions.Controls.Add(ok);actions.Controls.Add(cancel);actions.Controls.Add(new Label{Text="왼쪽 드래그: 레이어 이동 · 더블클릭: 텍스트 수정\n적용하면 한 장으로 합쳐집니다. 나중에 다시 고치려면 프로젝트로 저장하세요.",AutoSize=true,Margin=new Padding(14,0,0,0)});
+   var actions=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=76,Padding=new Padding(12)};var ok=new Button{Text="적용",DialogResult=DialogResult.OK,Size=new Size(100,36)};var cancel=new Button{Text="취소",DialogResult=DialogResult.Cancel,Size=new Size(100,36)};actions.Controls.Add(ok);actions.Controls.Add(cancel);actions.Controls.Add(new Label{Text="왼쪽 드래그: 레이어 이동\n적용하면 한 장으로 합쳐집니다. 나중에 다시 고치려면 프로젝트로 저장하세요.",AutoSize=true,Margin=new Padding(14,0,0,0)});
    // The small dialogs are forms of their own, so this AcceptButton never takes Enter from them.
    CancelButton=cancel;AcceptButton=ok;Controls.Add(canvas);Controls.Add(actions);Controls.Add(tools);Choose(null);
   }
@@ -68,27 +64,23 @@ namespace BeltaRel
   public Bitmap Export()
   {
    var b=new Bitmap(Project.Width,Project.Height,PixelFormat.Format32bppArgb);
-   try{using(var g=Graphics.FromImage(b))Render(g,false);}catch{b.Dispose();throw;}
+   try{using(var g=Graphics.FromImage(b))Render(g);}catch{b.Dispose();throw;}
    return b;
   }
   /// <summary>
   /// Draws the project in project coordinates onto whatever transform g has; Export and the canvas
-  /// both use it, so the preview cannot drift from the result. fast trades resampling quality for
-  /// speed while a layer is dragged.
+  /// both use it, so the preview cannot drift from the result.
   /// </summary>
-  void Render(Graphics g,bool fast)
+  void Render(Graphics g)
   {
-   var p=Project;bool identity;using(var m=g.Transform)identity=m.IsIdentity;var mode=fast?InterpolationMode.Bilinear:InterpolationMode.HighQualityBicubic;
+   var p=Project;
    g.PixelOffsetMode=PixelOffsetMode.HighQuality;g.TextRenderingHint=TextRenderingHint.AntiAliasGridFit;
    using(var fill=new SolidBrush(Color.FromArgb(p.Background)))g.FillRectangle(fill,0,0,p.Width,p.Height);
-   // An unscaled picture on an untransformed surface is copied by nearest neighbour, which is exact;
-   // a resampling mode could soften it even at 1:1.
-   void Picture(byte[] png,Rectangle box){var pic=Decode(png);DrawPicture(g,pic,box,identity&&box.Size==pic.Size?InterpolationMode.NearestNeighbor:mode);}
-   if(p.Picture!=null)Picture(p.Picture,new Rectangle(0,0,p.Width,p.Height));
+   if(p.Picture!=null)DrawPicture(g,Decode(p.Picture),new Rectangle(0,0,p.Width,p.Height));
    foreach(var l in p.Layers)
    {
     var box=new Rectangle(l.X,l.Y,l.Width,l.Height);
-    if(l.Picture!=null)Picture(l.Picture,box);
+    if(l.Picture!=null)DrawPicture(g,Decode(l.Picture),box);
     else if(!string.IsNullOrEmpty(l.Text))using(var font=LayerFont(l))using(var brush=new SolidBrush(Color.FromArgb(l.TextColor)))g.DrawString(l.Text,font,brush,box);
    }
    // The border lies inside the edges over everything else, so the result keeps the project size
@@ -98,7 +90,7 @@ namespace BeltaRel
    if(b>0)using(var brush=new SolidBrush(Color.FromArgb(p.BorderColor)))g.FillRectangles(brush,new[]{new Rectangle(0,0,w,b),new Rectangle(0,h-b,w,b),new Rectangle(0,b,b,Math.Max(0,h-2*b)),new Rectangle(w-b,b,b,Math.Max(0,h-2*b))});
   }
   // TileFlipXY keeps the edge pixels from blending with the transparent outside when scaling.
-  static void DrawPicture(Graphics g,Bitmap picture,Rectangle box,InterpolationMode mode){g.InterpolationMode=mode;using(var wrap=new ImageAttributes()){wrap.SetWrapMode(WrapMode.TileFlipXY);g.DrawImage(picture,box,0,0,picture.Width,picture.Height,GraphicsUnit.Pixel,wrap);}}
+  static void DrawPicture(Graphics g,Bitmap picture,Rectangle box){g.InterpolationMode=InterpolationMode.HighQualityBicubic;using(var wrap=new ImageAttributes()){wrap.SetWrapMode(WrapMode.TileFlipXY);g.DrawImage(picture,box,0,0,picture.Width,picture.Height,GraphicsUnit.Pixel,wrap);}}
   // Pixel units keep the text size in project pixels whatever DPI the bitmap or screen reports.
   static Font LayerFont(CompositionLayer l)=>new Font("맑은 고딕",Math.Max(1,l.FontSize),GraphicsUnit.Pixel);
   static byte[] Png(Image picture){using(var s=new MemoryStream()){picture.Save(s,ImageFormat.Png);return s.ToArray();}}
@@ -109,8 +101,7 @@ namespace BeltaRel
   Bitmap Decode(byte[] png)
   {
    if(pictures.TryGetValue(png,out var b))return b;
-   try{using(var s=new MemoryStream(png))using(var raw=new Bitmap(s)){b=new Bitmap(raw.Width,raw.Height,PixelFormat.Format32bppArgb);using(var g=Graphics.FromImage(b)){g.CompositingMode=CompositingMode.SourceCopy;DrawPicture(g,raw,new Rectangle(0,0,raw.Width,raw.Height),InterpolationMode.NearestNeighbor);}}}
-   catch(ArgumentException ex){throw new InvalidDataException("프로젝트 안의 그림을 읽을 수 없습니다.",ex);}
+   using(var s=new MemoryStream(png))using(var raw=new Bitmap(s))b=new Bitmap(raw);
    pictures[png]=b;return b;
   }
 
@@ -171,10 +162,9 @@ namespace BeltaRel
     {
      using(var loaded=Engine.Load(d.FileName))
      {
-      // Only a picture larger than the project shrinks, and it is stored at that fitted size: the
-      // project file stays small and, with no resizing of layers, Export draws it 1:1.
+      // Only a picture larger than the project shrinks to fit inside it; it is centred.
       double f=Math.Min(1,Math.Min((double)Project.Width/loaded.Width,(double)Project.Height/loaded.Height));int w=Math.Max(1,(int)Math.Round(loaded.Width*f)),h=Math.Max(1,(int)Math.Round(loaded.Height*f));
-      using(var fitted=new Bitmap(w,h,PixelFormat.Format32bppArgb)){using(var g=Graphics.FromImage(fitted)){g.CompositingMode=CompositingMode.SourceCopy;g.PixelOffsetMode=PixelOffsetMode.HighQuality;DrawPicture(g,loaded,new Rectangle(0,0,w,h),f<1?InterpolationMode.HighQualityBicubic:InterpolationMode.NearestNeighbor);}layer=new CompositionLayer{Picture=Png(fitted),X=(Project.Width-w)/2,Y=(Project.Height-h)/2,Width=w,Height=h};}
+      layer=new CompositionLayer{Picture=Png(loaded),X=(Project.Width-w)/2,Y=(Project.Height-h)/2,Width=w,Height=h};
      }
     }
     catch(Exception ex){MessageBox.Show(this,ex.Message,"이미지 추가");return;}
@@ -187,41 +177,17 @@ namespace BeltaRel
     if(d.ShowDialog(this)==DialogResult.OK)try{WriteProject(d.FileName,Project);}catch(Exception ex){MessageBox.Show(this,ex.Message,"프로젝트 저장");}
   }
 
+  /// <summary>
+  /// A project over 25,000 px a side or 40,000,000 pixels is refused, like the pictures the viewer
+  /// takes.
+  /// </summary>
   public static CompositionProject ReadProject(string path)
   {
-   CompositionProject? p;
-   // DTDs are refused so a crafted file cannot expand entities while it loads. The serializer wraps
-   // XML errors in InvalidOperationException, whose English text is replaced here.
-   try{using(var reader=XmlReader.Create(path,new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit}))p=(CompositionProject?)Serializer.Deserialize(reader);}
-   catch(InvalidOperationException ex){throw new InvalidDataException("편집 프로젝트 파일을 읽을 수 없습니다.",ex);}
-   if(p==null)throw new InvalidDataException("편집 프로젝트 파일을 읽을 수 없습니다.");
-   CheckSize(p.Width,p.Height);CheckPicture(p.Picture);
-   if(p.Layers==null)p.Layers=new List<CompositionLayer>();p.Layers.RemoveAll(l=>l==null);
-   foreach(var l in p.Layers){CheckPicture(l.Picture);if(l.Picture==null&&(l.FontSize<1||l.FontSize>1000))throw new InvalidDataException("편집 프로젝트의 글자 크기가 올바르지 않습니다.");}
+   CompositionProject p;using(var s=File.OpenRead(path))p=(CompositionProject)Serializer.Deserialize(s);
+   if(p.Width<1||p.Height<1||p.Width>25000||p.Height>25000||(long)p.Width*p.Height>40000000)throw new InvalidDataException("편집 프로젝트는 가로·세로 1~25,000px, 전체 4천만 픽셀 이하만 열 수 있습니다.");
    return p;
   }
-  // The limits hold for the project and for every picture inside it, so opening a file can never
-  // ask for more memory than a picture the viewer would take.
-  static void CheckSize(long w,long h){if(w<1||h<1||w>25000||h>25000||w*h>40000000)throw new InvalidDataException("편집 프로젝트는 가로·세로 1~25,000px, 전체 4천만 픽셀 이하만 열 수 있습니다.");}
-  /// <summary>
-  /// Pictures are checked from the PNG header before anything is decoded: width and height sit
-  /// big-endian right after the signature and the IHDR tag.
-  /// </summary>
-  static void CheckPicture(byte[]? png)
-  {
-   if(png==null)return;
-   if(png.Length<24||png[0]!=0x89||png[1]!='P'||png[2]!='N'||png[3]!='G'||png[12]!='I'||png[13]!='H'||png[14]!='D'||png[15]!='R')throw new InvalidDataException("편집 프로젝트 안의 그림이 PNG가 아닙니다.");
-   long Int(int i)=>(uint)(png[i]<<24|png[i+1]<<16|png[i+2]<<8|png[i+3]);
-   CheckSize(Int(16),Int(20));
-  }
-  public static void WriteProject(string path,CompositionProject project)
-  {
-   // Written beside the target and swapped in afterwards, as SaveZip does, so a failed write never
-   // leaves half a project over a good one.
-   var temp=path+"."+Guid.NewGuid().ToString("N")+".tmp";
-   try{using(var s=File.Create(temp))Serializer.Serialize(s,project);if(File.Exists(path))File.Replace(temp,path,null);else File.Move(temp,path);}
-   finally{if(File.Exists(temp))File.Delete(temp);}
-  }
+  public static void WriteProject(string path,CompositionProject project){using(var s=File.Create(path))Serializer.Serialize(s,project);}
   /// <summary>
   /// Field by field, arrays included, so the copy shares nothing with the original. A field added
   /// to either class has to be added here too.
@@ -247,7 +213,7 @@ namespace BeltaRel
    protected override void OnPaint(PaintEventArgs e)
    {
     base.OnPaint(e);float s=Fit;if(s<=0)return;var o=Offset(s);var p=owner.Project;var g=e.Graphics;
-    var state=g.Save();g.TranslateTransform(o.X,o.Y);g.ScaleTransform(s,s);g.SetClip(new RectangleF(0,0,p.Width,p.Height));owner.Render(g,dragging);g.Restore(state);
+    var state=g.Save();g.TranslateTransform(o.X,o.Y);g.ScaleTransform(s,s);g.SetClip(new RectangleF(0,0,p.Width,p.Height));owner.Render(g);g.Restore(state);
     // The highlight is drawn in screen pixels once the transform is gone, so its line stays thin at
     // any scale.
     var l=owner.selected;if(l!=null)using(var pen=new Pen(Color.FromArgb(0,120,215),2){DashStyle=DashStyle.Dash})g.DrawRectangle(pen,o.X+l.X*s-2,o.Y+l.Y*s-2,l.Width*s+4,l.Height*s+4);
@@ -265,14 +231,10 @@ namespace BeltaRel
    protected override void OnMouseMove(MouseEventArgs e)
    {
     base.OnMouseMove(e);if(Fit<=0)return;var p=ToProject(e.Location);var l=owner.selected;
-    // At least 8 project pixels of the layer stay over the picture, so it can never be dragged out
-    // of reach.
-    if(dragging&&l!=null){l.X=Math.Max(8-l.Width,Math.Min(owner.Project.Width-8,origin.X+(int)Math.Round(p.X-start.X)));l.Y=Math.Max(8-l.Height,Math.Min(owner.Project.Height-8,origin.Y+(int)Math.Round(p.Y-start.Y)));Invalidate();}
+    if(dragging&&l!=null){l.X=origin.X+(int)Math.Round(p.X-start.X);l.Y=origin.Y+(int)Math.Round(p.Y-start.Y);Invalidate();}
     Cursor=dragging||HitTest(p)!=null?Cursors.SizeAll:Cursors.Default;
    }
-   // The repaint after the drag brings back full-quality resampling.
-   protected override void OnMouseUp(MouseEventArgs e){base.OnMouseUp(e);if(dragging){dragging=false;Invalidate();}Capture=false;}
-   protected override void OnMouseDoubleClick(MouseEventArgs e){base.OnMouseDoubleClick(e);if(e.Button==MouseButtons.Left)owner.EditSelected();}
+   protected override void OnMouseUp(MouseEventArgs e){base.OnMouseUp(e);dragging=false;Capture=false;}
   }
  }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Windows.Forms;
 namespace BeltaRel
 {
@@ -12,7 +11,6 @@ namespace BeltaRel
  internal sealed class ImageCanvas:Control
  {
   ImageDocument? document; ViewerTool tool; float scale=1; PointF origin; bool fitted=true, panning, selecting; Point last, pointer; PointF anchor;
-  Bitmap? preview; Bitmap? previewSource; float previewScale;
   /// <summary>
   /// Runs after every edit the canvas makes, and after a wheel zoom, so the viewer's status line
   /// shows the new size and zoom percentage.
@@ -54,7 +52,7 @@ namespace BeltaRel
    else scale=1;
    Invalidate();
   }
-  internal void Actual(){if(document==null)return;scale=1;fitted=false;var size=document.Image.Size;origin=new PointF((Width-size.Width)/2f,(Height-size.Height)/2f);Clamp();Invalidate();}
+  internal void Actual(){if(document==null)return;scale=1;fitted=false;var size=document.Image.Size;origin=new PointF((Width-size.Width)/2f,(Height-size.Height)/2f);Invalidate();}
   internal void Zoom(float factor)=>ZoomAt(factor,new PointF(Width/2f,Height/2f));
   /// <summary>
   /// The image point under the given screen point stays put, so wheel zoom follows the cursor and
@@ -64,16 +62,7 @@ namespace BeltaRel
   {
    if(document==null||factor<=0)return;
    float next=Math.Max(MinScale,Math.Min(MaxScale,scale*factor));
-   origin=new PointF(at.X-(at.X-origin.X)/scale*next,at.Y-(at.Y-origin.Y)/scale*next);scale=next;fitted=false;Clamp();Invalidate();
-  }
-  /// <summary>
-  /// Keeps at least 40 px of the image (or all of it, if smaller) inside the control, so panning
-  /// and zooming can never lose the picture off screen.
-  /// </summary>
-  void Clamp()
-  {
-   var b=ImageBounds;float mx=Math.Min(40,b.Width),my=Math.Min(40,b.Height);
-   origin=new PointF(Math.Min(Math.Max(origin.X,mx-b.Width),Math.Max(mx-b.Width,Width-mx)),Math.Min(Math.Max(origin.Y,my-b.Height),Math.Max(my-b.Height,Height-my)));
+   origin=new PointF(at.X-(at.X-origin.X)/scale*next,at.Y-(at.Y-origin.Y)/scale*next);scale=next;fitted=false;Invalidate();
   }
   PointF ToImage(PointF p)=>new PointF((p.X-origin.X)/scale,(p.Y-origin.Y)/scale);
   PointF ToScreen(PointF p)=>new PointF(origin.X+p.X*scale,origin.Y+p.Y*scale);
@@ -82,15 +71,15 @@ namespace BeltaRel
   /// drag does not shift the box's first corner.
   /// </summary>
   RectangleF Selection{get{var a=ToScreen(anchor);return RectangleF.FromLTRB(Math.Min(a.X,pointer.X),Math.Min(a.Y,pointer.Y),Math.Max(a.X,pointer.X),Math.Max(a.Y,pointer.Y));}}
-  protected override void OnResize(EventArgs e){base.OnResize(e);if(fitted)Fit();else{Clamp();Invalidate();}}
+  protected override void OnResize(EventArgs e){base.OnResize(e);if(fitted)Fit();else Invalidate();}
   /// <summary>
   /// Left drag pans with Move and draws a box with Crop and Mosaic; a left click places text or a
-  /// sticker. The middle or right button pans with any tool.
+  /// sticker.
   /// </summary>
   protected override void OnMouseDown(MouseEventArgs e)
   {
    base.OnMouseDown(e);Focus();if(document==null)return;
-   if(e.Button==MouseButtons.Middle||e.Button==MouseButtons.Right||e.Button==MouseButtons.Left&&tool==ViewerTool.Move){panning=true;last=e.Location;}
+   if(e.Button==MouseButtons.Left&&tool==ViewerTool.Move){panning=true;last=e.Location;}
    else if(e.Button==MouseButtons.Left&&(tool==ViewerTool.Crop||tool==ViewerTool.Mosaic)){selecting=true;anchor=ToImage(e.Location);pointer=e.Location;}
    else if(e.Button==MouseButtons.Left&&ImageBounds.Contains(e.Location))Place(ToImage(e.Location));
    Capture=panning||selecting;
@@ -98,7 +87,7 @@ namespace BeltaRel
   protected override void OnMouseMove(MouseEventArgs e)
   {
    base.OnMouseMove(e);
-   if(panning){origin=new PointF(origin.X+e.X-last.X,origin.Y+e.Y-last.Y);last=e.Location;fitted=false;Clamp();Invalidate();}
+   if(panning){origin=new PointF(origin.X+e.X-last.X,origin.Y+e.Y-last.Y);last=e.Location;fitted=false;Invalidate();}
    else if(selecting){pointer=e.Location;Invalidate();}
   }
   /// <summary>
@@ -130,38 +119,21 @@ namespace BeltaRel
   }
   protected override void OnMouseWheel(MouseEventArgs e){base.OnMouseWheel(e);if(document==null||e.Delta==0)return;ZoomAt(e.Delta>0?1.2f:1/1.2f,e.Location);Changed?.Invoke();}
   /// <summary>
-  /// A checkerboard shows through transparent pixels. Below 100 % the image is drawn from a cached
-  /// copy already scaled with a bicubic filter, so panning and dragging a box on a 40 MP photo do
-  /// not resample it on every move; the cache is rebuilt when the image or zoom changes. At 100 %
-  /// and above only the visible source pixels are drawn, nearest-neighbour so zoomed pixels stay
-  /// crisp squares.
+  /// A checkerboard shows through transparent pixels. Only the source pixels that cover the visible
+  /// part are drawn, so a 3200 % view draws a few dozen pixels instead of a destination rectangle
+  /// hundreds of thousands of pixels wide; above 100 % they stay crisp squares.
   /// </summary>
   protected override void OnPaint(PaintEventArgs e)
   {
-   base.OnPaint(e);if(document==null)return;var g=e.Graphics;var image=document.Image;var b=ImageBounds;
-   var view=RectangleF.Intersect(b,ClientRectangle);if(view.Width<=0||view.Height<=0)return;
+   base.OnPaint(e);if(document==null)return;var g=e.Graphics;var image=document.Image;
+   var view=RectangleF.Intersect(ImageBounds,ClientRectangle);if(view.Width<=0||view.Height<=0)return;
    using(var check=new HatchBrush(HatchStyle.LargeCheckerBoard,Color.FromArgb(220,223,228),Color.White))g.FillRectangle(check,view);
-   if(scale<1&&(long)(b.Width+1)*(long)(b.Height+1)<=Math.Max(4L*Width*Height,4000000))
+   var tl=ToImage(view.Location);var br=ToImage(new PointF(view.Right,view.Bottom));
+   var src=Rectangle.FromLTRB((int)Math.Floor(tl.X),(int)Math.Floor(tl.Y),(int)Math.Ceiling(br.X),(int)Math.Ceiling(br.Y));src.Intersect(new Rectangle(Point.Empty,image.Size));
+   if(src.Width>0&&src.Height>0)
    {
-    if(preview==null||!ReferenceEquals(previewSource,image)||previewScale!=scale)
-    {
-     preview?.Dispose();preview=new Bitmap(Math.Max(1,(int)Math.Round(b.Width)),Math.Max(1,(int)Math.Round(b.Height)),PixelFormat.Format32bppPArgb);previewSource=image;previewScale=scale;
-     using var p=Graphics.FromImage(preview);using var wrap=new ImageAttributes();wrap.SetWrapMode(WrapMode.TileFlipXY);p.CompositingMode=CompositingMode.SourceCopy;p.InterpolationMode=InterpolationMode.HighQualityBicubic;p.PixelOffsetMode=PixelOffsetMode.HighQuality;
-     p.DrawImage(image,new Rectangle(0,0,preview.Width,preview.Height),0,0,image.Width,image.Height,GraphicsUnit.Pixel,wrap);
-    }
-    g.InterpolationMode=InterpolationMode.NearestNeighbor;g.DrawImage(preview,new Rectangle((int)Math.Round(b.X),(int)Math.Round(b.Y),preview.Width,preview.Height),0,0,preview.Width,preview.Height,GraphicsUnit.Pixel);
-   }
-   else
-   {
-    // Whole source pixels covering the visible part, so a 3200 % view draws a few dozen pixels
-    // instead of a destination rectangle hundreds of thousands of pixels wide.
-    var tl=ToImage(view.Location);var br=ToImage(new PointF(view.Right,view.Bottom));
-    var src=Rectangle.FromLTRB((int)Math.Floor(tl.X),(int)Math.Floor(tl.Y),(int)Math.Ceiling(br.X),(int)Math.Ceiling(br.Y));src.Intersect(new Rectangle(Point.Empty,image.Size));
-    if(src.Width>0&&src.Height>0)
-    {
-     var dst=ToScreen(src.Location);g.InterpolationMode=scale>=1?InterpolationMode.NearestNeighbor:InterpolationMode.HighQualityBilinear;g.PixelOffsetMode=PixelOffsetMode.Half;
-     g.DrawImage(image,new RectangleF(dst.X,dst.Y,src.Width*scale,src.Height*scale),src,GraphicsUnit.Pixel);g.PixelOffsetMode=PixelOffsetMode.Default;
-    }
+    var dst=ToScreen(src.Location);g.InterpolationMode=scale>=1?InterpolationMode.NearestNeighbor:InterpolationMode.HighQualityBicubic;g.PixelOffsetMode=PixelOffsetMode.Half;
+    g.DrawImage(image,new RectangleF(dst.X,dst.Y,src.Width*scale,src.Height*scale),src,GraphicsUnit.Pixel);g.PixelOffsetMode=PixelOffsetMode.Default;
    }
    if(!selecting)return;
    // The box gets a white line under a dark dash, so it shows on light and dark pictures alike;
@@ -172,9 +144,5 @@ namespace BeltaRel
    using(var white=new Pen(Color.White,1.5f))g.DrawRectangle(white,box.X,box.Y,box.Width,box.Height);
    using(var dash=new Pen(Color.FromArgb(40,40,40),1.5f){DashStyle=DashStyle.Dash})g.DrawRectangle(dash,box.X,box.Y,box.Width,box.Height);
   }
-  /// <summary>
-  /// Only the cached preview belongs to the canvas; the document is the viewer's to dispose.
-  /// </summary>
-  protected override void Dispose(bool disposing){if(disposing){preview?.Dispose();preview=null;previewSource=null;}base.Dispose(disposing);}
  }
 }

@@ -20,29 +20,21 @@ namespace BeltaRel
   /// does not.
   /// </summary>
   const long MaxPixels=40000000;
-  /// <summary>
-  /// Undo keeps at most 20 steps and about 1 GB of pixels, dropping the oldest first; a 12 MP photo
-  /// is 48 MB a step, so all 20 fit, while a 40 MP one keeps 6. The newest step always stays.
-  /// </summary>
-  const int MaxSteps=20;const long MaxUndoBytes=1L<<30;
-  readonly List<Bitmap> undo=new List<Bitmap>();readonly Stack<Bitmap> redo=new Stack<Bitmap>();
+  readonly Stack<Bitmap> undo=new Stack<Bitmap>(),redo=new Stack<Bitmap>();
   public Bitmap Image{get;private set;}
   public bool Dirty{get;private set;}
   /// <summary>
-  /// The document takes ownership of the bitmap. A bitmap in another pixel format is converted to
-  /// 32bpp ARGB and the original disposed, so every edit below can rely on four bytes a pixel.
+  /// The document takes ownership of the bitmap.
   /// </summary>
-  public ImageDocument(Bitmap image){if(image==null)throw new ArgumentNullException(nameof(image));Image=Argb(image);}
+  public ImageDocument(Bitmap image){Image=image;}
   public void MarkEdited()=>Dirty=true;
   public void Saved()=>Dirty=false;
   /// <summary>
-  /// An outside result (flip, cutout, composition, capture) becomes one undoable step. Passing the
-  /// current image again only marks the document, since pushing it would put one bitmap on both
-  /// sides of the stack.
+  /// An outside result (flip, cutout, composition, capture) becomes one undoable step.
   /// </summary>
-  public void Replace(Bitmap next){if(next==null)throw new ArgumentNullException(nameof(next));if(ReferenceEquals(next,Image)){Dirty=true;return;}Commit(Argb(next));}
-  public void Undo(){if(undo.Count==0)return;redo.Push(Image);Image=undo[undo.Count-1];undo.RemoveAt(undo.Count-1);Dirty=true;}
-  public void Redo(){if(redo.Count==0)return;undo.Add(Image);Image=redo.Pop();Dirty=true;}
+  public void Replace(Bitmap next){Commit(next);}
+  public void Undo(){if(undo.Count==0)return;redo.Push(Image);Image=undo.Pop();Dirty=true;}
+  public void Redo(){if(redo.Count==0)return;undo.Push(Image);Image=redo.Pop();Dirty=true;}
   /// <summary>
   /// The area is clipped to the image first, so a box dragged past an edge crops to what exists; a
   /// box wholly outside leaves nothing and throws rather than producing an empty bitmap.
@@ -103,7 +95,6 @@ namespace BeltaRel
   /// </summary>
   public void Sticker(int kind,PointF centre,float size)
   {
-   if(kind<0||kind>2)throw new ArgumentOutOfRangeException(nameof(kind));size=Math.Max(1,size);
    Draw(g=>DrawSticker(g,kind,new RectangleF(centre.X-size/2,centre.Y-size/2,size,size)));
   }
   /// <summary>
@@ -124,7 +115,6 @@ namespace BeltaRel
    var next=new Bitmap(width,height,PixelFormat.Format32bppArgb);
    try
    {
-    Dpi(next,Image);
     using var g=Graphics.FromImage(next);using var wrap=new ImageAttributes();wrap.SetWrapMode(WrapMode.TileFlipXY);
     g.CompositingMode=CompositingMode.SourceCopy;g.CompositingQuality=CompositingQuality.HighQuality;g.InterpolationMode=InterpolationMode.HighQualityBicubic;g.PixelOffsetMode=PixelOffsetMode.HighQuality;g.SmoothingMode=SmoothingMode.HighQuality;
     g.DrawImage(Image,new Rectangle(0,0,width,height),0,0,Image.Width,Image.Height,GraphicsUnit.Pixel,wrap);
@@ -143,7 +133,7 @@ namespace BeltaRel
    if(!jpg)Image.Save(stream,ImageFormat.Png);
    else
    {
-    using var flat=new Bitmap(Image.Width,Image.Height,PixelFormat.Format24bppRgb);Dpi(flat,Image);
+    using var flat=new Bitmap(Image.Width,Image.Height,PixelFormat.Format24bppRgb);
     using(var g=Graphics.FromImage(flat)){g.Clear(Color.White);g.DrawImage(Image,new Rectangle(0,0,Image.Width,Image.Height),0,0,Image.Width,Image.Height,GraphicsUnit.Pixel);}
     var codec=ImageCodecInfo.GetImageEncoders().First(c=>c.FormatID==ImageFormat.Jpeg.Guid);
     using var quality=new EncoderParameters(1);quality.Param[0]=new EncoderParameter(Encoder.Quality,92L);flat.Save(stream,codec,quality);
@@ -158,7 +148,6 @@ namespace BeltaRel
   /// </summary>
   public static void DrawSticker(Graphics g,int kind,RectangleF r)
   {
-   if(kind<0||kind>2)throw new ArgumentOutOfRangeException(nameof(kind));
    var state=g.Save();
    try
    {
@@ -215,9 +204,8 @@ namespace BeltaRel
   /// </summary>
   void Commit(Bitmap next)
   {
-   undo.Add(Image);Image=next;Dirty=true;
+   undo.Push(Image);Image=next;Dirty=true;
    while(redo.Count>0)redo.Pop().Dispose();
-   while(undo.Count>1&&(undo.Count>MaxSteps||undo.Sum(b=>(long)b.Width*b.Height*4)>MaxUndoBytes)){undo[0].Dispose();undo.RemoveAt(0);}
   }
   /// <summary>
   /// Raw row copy rather than DrawImage, so the pixels (alpha included) come over bit for bit and
@@ -228,7 +216,6 @@ namespace BeltaRel
    var next=new Bitmap(area.Width,area.Height,PixelFormat.Format32bppArgb);
    try
    {
-    Dpi(next,source);
     // The whole source is locked even for a crop: Mono's libgdiplus writes a locked
     // sub-rectangle back at the top-left on unlock, even read-only, which would paste the crop
     // over the corner of the picture that undo returns to.
@@ -243,23 +230,6 @@ namespace BeltaRel
     return next;
    }
    catch{next.Dispose();throw;}
-  }
-  /// <summary>
-  /// The file's DPI is carried over so a saved PNG or JPG keeps it. Mono reports 0 for bitmaps it
-  /// made in memory, and SetResolution refuses 0, so those keep the default.
-  /// </summary>
-  static void Dpi(Bitmap to,Bitmap from){if(from.HorizontalResolution>0&&from.VerticalResolution>0)to.SetResolution(from.HorizontalResolution,from.VerticalResolution);}
-  /// <summary>
-  /// A 32bpp ARGB bitmap is kept as it is; any other format (24-bit JPEG, indexed GIF or PNG) is
-  /// redrawn once and the original disposed, because the document owns it.
-  /// </summary>
-  static Bitmap Argb(Bitmap image)
-  {
-   if(image.PixelFormat==PixelFormat.Format32bppArgb)return image;
-   var next=new Bitmap(image.Width,image.Height,PixelFormat.Format32bppArgb);
-   try{Dpi(next,image);using var g=Graphics.FromImage(next);g.CompositingMode=CompositingMode.SourceCopy;g.DrawImage(image,new Rectangle(0,0,image.Width,image.Height),0,0,image.Width,image.Height,GraphicsUnit.Pixel);}
-   catch{next.Dispose();throw;}
-   image.Dispose();return next;
   }
  }
 }
