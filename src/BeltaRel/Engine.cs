@@ -38,11 +38,14 @@ namespace BeltaRel {
   public static Converted Convert(string path,ConvertOptions options,CancellationToken token){token.ThrowIfCancellationRequested();
    using(Bitmap source=Load(path))using(Bitmap image=Render(source,options)){
     if(options.Png){token.ThrowIfCancellationRequested();byte[] png=Encode(m=>image.Save(m,ImageFormat.Png));if(png.LongLength>options.Limit)throw new InvalidOperationException("PNG 결과("+SizeText(png.LongLength)+")가 목표 용량을 넘습니다. JPG를 선택하거나 목표 용량을 늘리세요.");return new Converted{Bytes=png,Size=image.Size,Quality=100};}
-    ImageCodecInfo jpeg=ImageCodecInfo.GetImageEncoders().First(c=>c.FormatID==ImageFormat.Jpeg.Guid);
-    for(int quality=options.Quality;;quality=Math.Max(20,quality-5)){token.ThrowIfCancellationRequested();byte[] jpg;using(EncoderParameters parameters=new EncoderParameters(1)){parameters.Param[0]=new EncoderParameter(System.Drawing.Imaging.Encoder.Quality,(long)quality);jpg=Encode(m=>image.Save(m,jpeg,parameters));}
+    for(int quality=options.Quality;;quality=Math.Max(20,quality-5)){token.ThrowIfCancellationRequested();byte[] jpg=Jpeg(image,quality);
      if(jpg.LongLength<=options.Limit)return new Converted{Bytes=jpg,Size=image.Size,Quality=quality};
      if(quality<=20)throw new InvalidOperationException("최저 품질(20)에서도 목표 용량("+SizeText(options.Limit)+")을 넘습니다. 목표 용량을 늘리거나 크기를 줄이세요.");}}}
   static byte[] Encode(Action<Stream> save){using(MemoryStream m=new MemoryStream()){save(m);return m.ToArray();}}
+  /// <summary>
+  /// JPG bytes at the given quality; the viewer's JPG save uses it too.
+  /// </summary>
+  public static byte[] Jpeg(Bitmap image,int quality){ImageCodecInfo jpeg=ImageCodecInfo.GetImageEncoders().First(c=>c.FormatID==ImageFormat.Jpeg.Guid);using(EncoderParameters parameters=new EncoderParameters(1)){parameters.Param[0]=new EncoderParameter(System.Drawing.Imaging.Encoder.Quality,(long)quality);return Encode(m=>image.Save(m,jpeg,parameters));}}
   /// <summary>
   /// CreateNew makes an existing file throw before anything is written, so it stays untouched.
   /// </summary>

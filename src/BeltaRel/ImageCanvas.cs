@@ -25,9 +25,9 @@ namespace BeltaRel
   public ImageCanvas(){DoubleBuffered=true;SetStyle(ControlStyles.ResizeRedraw|ControlStyles.AllPaintingInWmPaint|ControlStyles.UserPaint|ControlStyles.OptimizedDoubleBuffer,true);BackColor=Color.FromArgb(238,240,243);Cursor=Cursors.Hand;}
   /// <summary>
   /// Setting a document does not dispose the previous one; the viewer owns documents and decides
-  /// when they go. A new picture always starts fitted with nothing pending.
+  /// when they go. The viewer cancels and fits after it sets one.
   /// </summary>
-  internal ImageDocument? Document{get=>document;set{document=value;Cancel();Fit();}}
+  internal ImageDocument? Document{get=>document;set=>document=value;}
   internal ViewerTool Tool{get=>tool;set{tool=value;Cancel();Cursor=value==ViewerTool.Move?Cursors.Hand:value==ViewerTool.Text?Cursors.IBeam:Cursors.Cross;}}
   internal float ScaleFactor=>scale;
   /// <summary>

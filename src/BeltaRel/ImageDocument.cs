@@ -5,7 +5,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Drawing.Text;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 namespace BeltaRel
 {
@@ -129,16 +128,15 @@ namespace BeltaRel
   /// </summary>
   public void Save(string path,bool jpg)
   {
-   using var stream=new MemoryStream();
-   if(!jpg)Image.Save(stream,ImageFormat.Png);
+   byte[] bytes;
+   if(!jpg){using var stream=new MemoryStream();Image.Save(stream,ImageFormat.Png);bytes=stream.ToArray();}
    else
    {
     using var flat=new Bitmap(Image.Width,Image.Height,PixelFormat.Format24bppRgb);
     using(var g=Graphics.FromImage(flat)){g.Clear(Color.White);g.DrawImage(Image,new Rectangle(0,0,Image.Width,Image.Height),0,0,Image.Width,Image.Height,GraphicsUnit.Pixel);}
-    var codec=ImageCodecInfo.GetImageEncoders().First(c=>c.FormatID==ImageFormat.Jpeg.Guid);
-    using var quality=new EncoderParameters(1);quality.Param[0]=new EncoderParameter(Encoder.Quality,92L);flat.Save(stream,codec,quality);
+    bytes=Engine.Jpeg(flat,92);
    }
-   File.WriteAllBytes(path,stream.ToArray());Dirty=false;
+   File.WriteAllBytes(path,bytes);Dirty=false;
   }
   public void Dispose(){Image?.Dispose();foreach(var b in undo)b.Dispose();foreach(var b in redo)b.Dispose();undo.Clear();redo.Clear();}
   /// <summary>
