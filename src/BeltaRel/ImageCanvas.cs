@@ -12,8 +12,8 @@ namespace BeltaRel
  {
   ImageDocument? document; ViewerTool tool; float scale=1; PointF origin; bool fitted=true, panning, selecting; Point last, pointer; PointF anchor;
   /// <summary>
-  /// Runs after every edit the canvas makes, and after a wheel zoom, so the viewer's status line
-  /// shows the new size and zoom percentage.
+  /// Runs after every edit the canvas makes, after a wheel zoom and after a resize refits the view,
+  /// so the viewer's status line shows the new size and zoom percentage.
   /// </summary>
   internal Action? Changed;
   internal string InsertText="";
@@ -71,7 +71,7 @@ namespace BeltaRel
   /// drag does not shift the box's first corner.
   /// </summary>
   RectangleF Selection{get{var a=ToScreen(anchor);return RectangleF.FromLTRB(Math.Min(a.X,pointer.X),Math.Min(a.Y,pointer.Y),Math.Max(a.X,pointer.X),Math.Max(a.Y,pointer.Y));}}
-  protected override void OnResize(EventArgs e){base.OnResize(e);if(fitted)Fit();else Invalidate();}
+  protected override void OnResize(EventArgs e){base.OnResize(e);if(fitted){Fit();Changed?.Invoke();}else Invalidate();}
   /// <summary>
   /// Left drag pans with Move and draws a box with Crop and Mosaic; a left click places text or a
   /// sticker.

@@ -164,7 +164,8 @@ namespace BeltaRel
                 }
                 options.Crop = true;
                 using (Bitmap source = Engine.Load(original))
-                using (Bitmap out2 = Engine.Render(source, options)) Check(out2.GetPixel(500, 5).B > 200, "center crop fills square");
+                // Cropping brings the blue band to the top edge; white padding has R 255 there.
+                using (Bitmap out2 = Engine.Render(source, options)) Check(out2.GetPixel(500, 5).B > 200 && out2.GetPixel(500, 5).R < 60, "center crop fills square");
                 options.Width = 860;
                 options.Height = 0;
                 Converted custom = Engine.Convert(original, options, CancellationToken.None);
@@ -191,8 +192,10 @@ namespace BeltaRel
                 Check(Engine.Name("sub", 2, 2, true) == "sub02.png", "sub filename");
                 // Two digits is a minimum width, so 100 stays "100".
                 Check(Engine.Name("main", 100, 2, false) == "main100.jpg", "number not truncated");
-                // A prefix with path segments would let exports land outside the chosen folder.
+                // A prefix with path segments would let exports land outside the chosen folder; ".."
+                // alone is refused too, not only through its separator.
                 Fails(() => Engine.Name("../outside", 1, 2, false), "path traversal prefix rejected");
+                Fails(() => Engine.Name("..", 1, 2, false), "path traversal prefix rejected");
 
                 string write = Path.Combine(root, "protected.jpg");
                 Engine.WriteNew(write, new byte[] { 1 });
@@ -310,6 +313,18 @@ namespace BeltaRel
                     // Marks the document saved so closing does not stop on an unsaved-changes
                     // prompt.
                     viewer.Canvas.Document.Saved();
+                    viewer.Close();
+                }
+
+                // Growing the window refits a fitted picture, and the status line must show the new
+                // zoom, as it does for F11 and Esc.
+                using (ViewerWindow viewer = new ViewerWindow(null, true))
+                {
+                    viewer.Show(); viewer.Size = viewer.MinimumSize; viewer.LoadPath(lamp); Application.DoEvents();
+                    float before = viewer.Canvas.ScaleFactor;
+                    viewer.Size = new Size(1400, 1000); Application.DoEvents();
+                    string status = ((Label)typeof(ViewerWindow).GetField("status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(viewer)).Text;
+                    Check(viewer.Canvas.ScaleFactor > before && status.Contains($"보기 {viewer.Canvas.ScaleFactor * 100:0}%"), "status follows a refit");
                     viewer.Close();
                 }
 

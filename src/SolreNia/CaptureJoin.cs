@@ -138,7 +138,7 @@ internal sealed class CaptureJoinWindow : Form
         Button("↑ 순서", () => MoveItem(-1)); Button("↓ 순서", () => MoveItem(1));
         Button("선택 삭제", Remove);
         bar.Controls.Add(direction); bar.Controls.Add(new Label { Text = "간격", AutoSize = true, Margin = new Padding(4, 8, 2, 0) }); bar.Controls.Add(gap);
-        Button("합쳐서 복사", () => { using var merged = CaptureJoin.Merge(images, direction.SelectedIndex == 1, (int)gap.Value); CopyImage(merged); delivered = true; info.Text = "합친 이미지 1장을 복사했습니다. Ctrl+V로 붙여넣으세요."; });
+        Button("합쳐서 복사", () => { CopyImage(CaptureJoin.Merge(images, direction.SelectedIndex == 1, (int)gap.Value)); delivered = true; info.Text = "합친 이미지 1장을 복사했습니다. Ctrl+V로 붙여넣으세요."; });
         Button("PNG 저장", Save);
         // 편집창 이미지에 합치기: 결과를 Result에 담고 창을 닫는다.
         Button("편집창에 적용", () => { Result = CaptureJoin.Merge(images, direction.SelectedIndex == 1, (int)gap.Value); delivered = true; DialogResult = DialogResult.OK; Close(); });
