@@ -354,6 +354,17 @@ namespace BeltaRel
                     using (Bitmap merged = SolreNia.CaptureJoin.Merge(new[] { red, blue }, false, 5))
                         Check(merged.Size == new Size(50, 35) && merged.GetPixel(0, 0).R == 255 && merged.GetPixel(40, 5).ToArgb() == Color.White.ToArgb() && merged.GetPixel(0, 25).B == 255, "capture join layout");
                     Fails(() => SolreNia.CaptureJoin.Merge(new[] { red, blue }, true, 25000), "capture join size refused");
+                    // The clipboard may encode the copied picture only when another program asks, so
+                    // 합쳐서 복사 must not dispose what it hands over.
+                    using (var join = new SolreNia.CaptureJoinWindow(red))
+                    {
+                        Bitmap copied = null;
+                        join.CopyImage = image => copied = image;
+                        join.Show(); Application.DoEvents();
+                        join.Controls.OfType<FlowLayoutPanel>().SelectMany(bar => bar.Controls.OfType<Button>()).First(button => button.Text == "합쳐서 복사").PerformClick();
+                        Check(copied != null && copied.GetPixel(0, 0).R == 255, "joined copy stays usable");
+                        copied.Dispose(); join.Close();
+                    }
                 }
 
                 // Two frames of one page, the second scrolled by 37 rows: the shift is found and the
