@@ -92,12 +92,12 @@ namespace BeltaRel {
   /// while busy. A folder is read only one level deep and at most 201 supported files are taken
   /// from it. The 200-entry cap below stops the loop in any case.
   /// </summary>
-  internal async Task AddPaths(string[] paths){if(cancellation!=null)return;SetBusy(true);int bad=0;try{var files=new List<string>();foreach(string p in paths){if(Directory.Exists(p))files.AddRange(Directory.EnumerateFiles(p).Where(IsSupported).Take(201));else files.Add(p);}
+  internal async Task AddPaths(string[] paths){if(cancellation!=null)return;SetBusy(true);int bad=0;bool full=false;try{var files=new List<string>();foreach(string p in paths){if(Directory.Exists(p))files.AddRange(Directory.EnumerateFiles(p).Where(IsSupported).Take(201));else files.Add(p);}
    // Paths are compared case-insensitively, as on Windows, so the same file added twice is
    // skipped. Each image is decoded off the UI thread only to read its size. A file that fails to
    // load counts as bad and gets no row.
-   foreach(string p in files){cancellation.Token.ThrowIfCancellationRequested();if(entries.Count>=200){status.Text="한 번에 최대 200장까지 추가할 수 있습니다.";break;}if(entries.Any(e=>string.Equals(e.Path,p,StringComparison.OrdinalIgnoreCase)))continue;try{Size s=await Task.Run(()=>{using(Bitmap b=Engine.Load(p))return b.Size;});Entry e=new Entry{Path=p,OriginalSize=s,OriginalBytes=new FileInfo(p).Length};entries.Add(e);e.Row=grid.Rows[grid.Rows.Add()];e.Row.Tag=e;}catch(Exception){bad++;}}
-   RebuildNames();status.Text=entries.Count+"장 추가됨"+(bad>0?" · 지원하지 않거나 읽을 수 없는 파일 "+bad+"개 제외":"");
+   foreach(string p in files){cancellation.Token.ThrowIfCancellationRequested();if(entries.Count>=200){full=true;break;}if(entries.Any(e=>string.Equals(e.Path,p,StringComparison.OrdinalIgnoreCase)))continue;try{Size s=await Task.Run(()=>{using(Bitmap b=Engine.Load(p))return b.Size;});Entry e=new Entry{Path=p,OriginalSize=s,OriginalBytes=new FileInfo(p).Length};entries.Add(e);e.Row=grid.Rows[grid.Rows.Add()];e.Row.Tag=e;}catch(Exception){bad++;}}
+   RebuildNames();status.Text=entries.Count+"장 추가됨"+(full?" · 한 번에 최대 200장까지 추가할 수 있습니다.":"")+(bad>0?" · 지원하지 않거나 읽을 수 없는 파일 "+bad+"개 제외":"");
   }catch(OperationCanceledException){status.Text="추가를 중지했습니다.";}catch(Exception ex){status.Text=ex.Message;}finally{SetBusy(false);ShowPreview();}}
   void UpdateRow(Entry e){e.Row.SetValues(Path.GetFileName(e.Path),e.OriginalSize.Width+"×"+e.OriginalSize.Height,Engine.SizeText(e.OriginalBytes),e.OutputName,e.Result==null?"—":e.OutputSize.Width+"×"+e.OutputSize.Height,e.Result==null?"—":Engine.SizeText(e.OutputBytes),e.State);e.Row.Cells[6].ToolTipText=e.State;}
   /// <summary>

@@ -63,9 +63,10 @@ internal sealed class ViewerWindow : SolreNia.SlimForm
         if(dialog.ShowDialog(this)!=DialogResult.OK) return;
         // The archive is written to a unique temp file next to the target and only then swapped
         // in. A failed write therefore leaves any existing ZIP untouched, and the finally removes
-        // the leftover temp file.
+        // the leftover temp file. The PNG encoder needs a seekable stream, which a ZIP entry is
+        // not, so the picture is encoded in memory first.
         var temp=dialog.FileName+"."+Guid.NewGuid().ToString("N")+".tmp";
-        try{using(var archive=ZipFile.Open(temp,ZipArchiveMode.Create))using(var stream=archive.CreateEntry("image.png").Open())Canvas.Document.Image.Save(stream,ImageFormat.Png);
+        try{using(var archive=ZipFile.Open(temp,ZipArchiveMode.Create))using(var stream=archive.CreateEntry("image.png").Open())using(var png=new MemoryStream()){Canvas.Document.Image.Save(png,ImageFormat.Png);png.WriteTo(stream);}
             // File.Replace needs an existing destination, so a fresh name goes through File.Move
             // instead.
             if(File.Exists(dialog.FileName))File.Replace(temp,dialog.FileName,null);else File.Move(temp,dialog.FileName);
