@@ -32,19 +32,19 @@ namespace SolreNia {
   /// Quote characters and line breaks are refused because they cannot be embedded inside a quoted
   /// argument.
   /// </summary>
-  static string Q(string s){if(s.IndexOfAny(new[]{'"','\r','\n'})>=0)throw new ArgumentException("지원하지 않는 파일 경로입니다.");return "\""+s+"\"";}
+  static string Quote(string s){if(s.IndexOfAny(new[]{'"','\r','\n'})>=0)throw new ArgumentException("지원하지 않는 파일 경로입니다.");return "\""+s+"\"";}
   public static WebpInfo Decode(string path,string folder,CancellationToken token){
    // The file is inspected again after copying, so the limits and frame count apply to the exact
    // bytes the decoder reads. The copy fails if input.webp already exists in the folder.
    token.ThrowIfCancellationRequested();WebpInfo info=Inspect(path);Directory.CreateDirectory(folder);string input=Path.Combine(folder,"input.webp");File.Copy(path,input,false);info=Inspect(input);
    // Both redirected streams are drained asynchronously before the wait. A decoder that fills a
    // pipe buffer would otherwise block and never exit.
-   using(Process p=new Process()){p.StartInfo=new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"webp","anim_dump.exe"),"-pam -folder . -prefix frame_ input.webp"){WorkingDirectory=folder,UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=true};p.Start();Task<string> e=p.StandardError.ReadToEndAsync(),o=p.StandardOutput.ReadToEndAsync();Stopwatch stopwatch=Stopwatch.StartNew();
+   using(Process p=new Process()){p.StartInfo=new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"webp","anim_dump.exe"),"-pam -folder . -prefix frame_ input.webp"){WorkingDirectory=folder,UseShellExecute=false,CreateNoWindow=true,RedirectStandardError=true,RedirectStandardOutput=true};p.Start();Task<string> error=p.StandardError.ReadToEndAsync(),output=p.StandardOutput.ReadToEndAsync();Stopwatch stopwatch=Stopwatch.StartNew();
     // Polls every 100 ms so cancellation and the 60-second limit are checked while the decoder
     // runs. On either one the process is killed and reaped, and cancellation is reported ahead of
     // the timeout.
     while(!p.WaitForExit(100)){if(!token.IsCancellationRequested&&stopwatch.Elapsed.TotalSeconds<=60)continue;try{p.Kill();}catch{}p.WaitForExit();token.ThrowIfCancellationRequested();throw new IOException("WebP 읽기 제한 시간(60초)을 초과했습니다.");}
-    Task.WaitAll(new Task[]{e,o});token.ThrowIfCancellationRequested();if(p.ExitCode!=0)throw new InvalidDataException("WebP를 읽을 수 없습니다. 파일이 손상되었는지 확인하세요.");
+    Task.WaitAll(new Task[]{error,output});token.ThrowIfCancellationRequested();if(p.ExitCode!=0)throw new InvalidDataException("WebP를 읽을 수 없습니다. 파일이 손상되었는지 확인하세요.");
    }
    // One PAM file is expected per ANMF frame, or exactly one for a still image. Any other count is
    // rejected.
@@ -54,7 +54,7 @@ namespace SolreNia {
   /// The header is capped at 512 bytes. The pixel data must be exactly w*h*4 bytes. PAM stores
   /// RGBA, so R and B are swapped in each pixel to give the BGRA order GDI+ expects.
   /// </summary>
-  public static Bitmap ReadPam(string path){using(FileStream f=File.OpenRead(path)){StringBuilder h=new StringBuilder();int c;while(h.Length<512&&(c=f.ReadByte())>=0){h.Append((char)c);if(h.ToString().EndsWith("ENDHDR\n"))break;}string s=h.ToString();int w=0,e=0;foreach(string x in s.Split('\n')){if(x.StartsWith("WIDTH "))w=int.Parse(x.Substring(6));if(x.StartsWith("HEIGHT "))e=int.Parse(x.Substring(7));}if(!s.StartsWith("P7\n")||!s.Contains("DEPTH 4\n")||!s.Contains("MAXVAL 255\n")||w<1||e<1||(long)w*e>40000000||f.Length-f.Position!=(long)w*e*4)throw new InvalidDataException("잘못된 WebP 해독 결과입니다.");Bitmap b=new Bitmap(w,e,PixelFormat.Format32bppArgb);try{BitmapData d=b.LockBits(new Rectangle(0,0,w,e),ImageLockMode.WriteOnly,PixelFormat.Format32bppArgb);try{byte[] row=new byte[w*4];for(int y=0;y<e;y++){for(int n=0;n<row.Length;){int r=f.Read(row,n,row.Length-n);if(r==0)throw new EndOfStreamException();n+=r;}for(int i=0;i<row.Length;i+=4){byte t=row[i];row[i]=row[i+2];row[i+2]=t;}Marshal.Copy(row,0,IntPtr.Add(d.Scan0,y*d.Stride),row.Length);}}finally{b.UnlockBits(d);}return b;}catch{b.Dispose();throw;}}}
+  public static Bitmap ReadPam(string path){using(FileStream f=File.OpenRead(path)){StringBuilder h=new StringBuilder();int c;while(h.Length<512&&(c=f.ReadByte())>=0){h.Append((char)c);if(h.ToString().EndsWith("ENDHDR\n"))break;}string s=h.ToString();int width=0,height=0;foreach(string x in s.Split('\n')){if(x.StartsWith("WIDTH "))width=int.Parse(x.Substring(6));if(x.StartsWith("HEIGHT "))height=int.Parse(x.Substring(7));}if(!s.StartsWith("P7\n")||!s.Contains("DEPTH 4\n")||!s.Contains("MAXVAL 255\n")||width<1||height<1||(long)width*height>40000000||f.Length-f.Position!=(long)width*height*4)throw new InvalidDataException("잘못된 WebP 해독 결과입니다.");Bitmap b=new Bitmap(width,height,PixelFormat.Format32bppArgb);try{BitmapData d=b.LockBits(new Rectangle(0,0,width,height),ImageLockMode.WriteOnly,PixelFormat.Format32bppArgb);try{byte[] row=new byte[width*4];for(int y=0;y<height;y++){for(int n=0;n<row.Length;){int r=f.Read(row,n,row.Length-n);if(r==0)throw new EndOfStreamException();n+=r;}for(int i=0;i<row.Length;i+=4){byte t=row[i];row[i]=row[i+2];row[i+2]=t;}Marshal.Copy(row,0,IntPtr.Add(d.Scan0,y*d.Stride),row.Length);}}finally{b.UnlockBits(d);}return b;}catch{b.Dispose();throw;}}}
   /// <summary>
   /// Only the first frame is returned. The temporary folder is removed even when decoding fails.
   /// </summary>
@@ -77,7 +77,7 @@ namespace SolreNia {
    // values are clamped to 0–50.
    if(!testing) { try { int n; if(int.TryParse(File.ReadAllText(path),out n)) percent=Math.Max(0,Math.Min(50,n)); } catch { } }
    // The item Tags hold the percent values, so the check mark follows the clamped percent.
-   System.Windows.Forms.ToolStripMenuItem root=new System.Windows.Forms.ToolStripMenuItem("창 투명도"); Action<int,bool> apply=null; apply=delegate(int n,bool save){percent=Math.Max(0,Math.Min(50,n));owner.Opacity=1.0-percent/100.0;root.Text="창 투명도 · "+percent+"%";foreach(System.Windows.Forms.ToolStripMenuItem item in root.DropDownItems)item.Checked=(int)item.Tag==percent;
+   System.Windows.Forms.ToolStripMenuItem root=new System.Windows.Forms.ToolStripMenuItem("창 투명도"); Action<int,bool> apply=delegate(int n,bool save){percent=Math.Max(0,Math.Min(50,n));owner.Opacity=1.0-percent/100.0;root.Text="창 투명도 · "+percent+"%";foreach(System.Windows.Forms.ToolStripMenuItem item in root.DropDownItems)item.Checked=(int)item.Tag==percent;
     if(save&&!testing) { try { Directory.CreateDirectory(Path.GetDirectoryName(path));File.WriteAllText(path,percent.ToString()); } catch { System.Windows.Forms.MessageBox.Show(owner,"투명도는 적용했지만 설정을 저장하지 못했습니다.","설정 저장"); } } };
    for(int i=0;i<=50;i+=10){int value=i;System.Windows.Forms.ToolStripMenuItem item=new System.Windows.Forms.ToolStripMenuItem(i==0?"0% · 불투명":i+"%");item.Tag=i;item.Click+=delegate{apply(value,true);};root.DropDownItems.Add(item);}
    apply(percent,false);return root;
