@@ -2,13 +2,14 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 
 namespace WeldeLio
 {
     internal static class Native
     {
         [DllImport("user32.dll")]
-        public static extern short GetAsyncKeyState(int key);
+        public static extern short GetAsyncKeyState(Keys key);
 
         [DllImport("user32.dll")]
         public static extern void mouse_event(uint flags, int dx, int dy, uint data, UIntPtr extraInfo);

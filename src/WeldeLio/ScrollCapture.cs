@@ -85,16 +85,16 @@ namespace WeldeLio
                 combined = (Bitmap)previous.Clone();
                 // Discards the earlier-press bit, so an Esc pressed before the capture does not
                 // stop it.
-                Native.GetAsyncKeyState(27);
+                Native.GetAsyncKeyState(Keys.Escape);
                 for (int step = 0; step < 24; step++)
                 {
                     // Checks both the held bit and the pressed-since-last-call bit, so a short tap
                     // between polls still stops the capture.
-                    if ((Native.GetAsyncKeyState(27) & 0x8001) != 0) { note = "Esc로 중지 · 현재까지 캡처"; break; }
+                    if ((Native.GetAsyncKeyState(Keys.Escape) & 0x8001) != 0) { note = "Esc로 중지 · 현재까지 캡처"; break; }
                     // Sends one wheel notch down, 120 units.
                     Native.mouse_event(0x0800u, 0, 0, unchecked((uint)-120), UIntPtr.Zero);
                     await Task.Delay(650).ConfigureAwait(true);
-                    if ((Native.GetAsyncKeyState(27) & 0x8001) != 0) { note = "Esc로 중지 · 현재까지 캡처"; break; }
+                    if ((Native.GetAsyncKeyState(Keys.Escape) & 0x8001) != 0) { note = "Esc로 중지 · 현재까지 캡처"; break; }
                     var next = Native.Grab(area);
                     try
                     {
