@@ -17,7 +17,7 @@ namespace BeltaRel {
    top.Controls.Add(new Label{Text="belmetor 이미지툴",Font=new Font(Font.FontFamily,20,FontStyle.Bold),Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft,Tag="accent"});top.Controls.Add(new PromoPanel{Width=350});var actions=Row(48);
    AddButton(actions,"＋ 이미지 추가",AddFiles,104,false);AddButton(actions,"폴더 추가",AddFolder,104,false);AddButton(actions,"선택 제거",Remove,104,false);AddButton(actions,"↑ 순서",() => MoveEntry(-1),104,false);AddButton(actions,"↓ 순서",() => MoveEntry(1),104,false);AddButton(actions,"규격 안내",ShowGuide,104,false);
    AddButton(actions,"보기·편집",() => { Entry selected=grid.SelectedRows.Count>0?(Entry)grid.SelectedRows[0].Tag:null;new ViewerWindow(selected==null?null:selected.Path,false).Show(this); },104,false);
-   var settingsPane=new System.Windows.Forms.Panel{Dock=DockStyle.Top,Height=152,Padding=new Padding(14,0,14,0),Tag="surface"};
+   var settingsPane=new Panel{Dock=DockStyle.Top,Height=152,Padding=new Padding(14,0,14,0),Tag="surface"};
    var view=Row(44);presets.Width=355;presets.Items.AddRange(Preset.All);view.Controls.Add(presets);Combo(fit,new[]{"흰 여백으로 맞춤","가운데 채우기 / 자르기"},200);view.Controls.Add(fit);Combo(format,new[]{"JPG","PNG"},80);view.Controls.Add(format);
    var size=Row(40);Number(width,1,10000,1000,78);Number(height,0,30000,1000,78);Number(quality,20,100,90,58);Number(limit,.5M,20,2,75);limit.DecimalPlaces=2;limit.Increment=.25M;Field(size,"가로",width);Field(size,"세로",height);Field(size,"JPG 품질",quality);Field(size,"목표 용량(MB)",limit);
    guidance.Dock=DockStyle.Bottom;guidance.Height=56;guidance.Padding=new Padding(12,3,0,0);settingsPane.Controls.Add(size);settingsPane.Controls.Add(view);settingsPane.Controls.Add(guidance);
@@ -63,7 +63,7 @@ namespace BeltaRel {
   /// failures are ignored.
   /// </summary>
   void ApplyStyle(int index){styleIndex=Math.Max(0,Math.Min(Theme.All.Length-1,index));Theme t=Theme.All[styleIndex];SolreNia.WindowAppearance.Frame(this,t.Border,t.Caption,t.CaptionText);
-   this.BackColor=t.Background;PaintControls(this,t);grid.BackgroundColor=t.Surface;grid.DefaultCellStyle.BackColor=t.Surface;grid.DefaultCellStyle.ForeColor=t.Text;grid.DefaultCellStyle.SelectionBackColor=t.Accent;grid.DefaultCellStyle.SelectionForeColor=Color.White;styleButton.Text=t.Name+" ▾";
+   BackColor=t.Background;PaintControls(this,t);grid.BackgroundColor=t.Surface;grid.DefaultCellStyle.BackColor=t.Surface;grid.DefaultCellStyle.ForeColor=t.Text;grid.DefaultCellStyle.SelectionBackColor=t.Accent;grid.DefaultCellStyle.SelectionForeColor=Color.White;styleButton.Text=t.Name+" ▾";
    if(!testing){try{Directory.CreateDirectory(Path.GetDirectoryName(StylePath));File.WriteAllText(StylePath,styleIndex.ToString());}catch{}}}
   /// <summary>
   /// Controls tagged "brinozo.chrome" and everything inside them keep their own colors.
@@ -110,7 +110,7 @@ namespace BeltaRel {
   /// The Engine.Name call only validates the prefix, start and digit settings and throws before any
   /// entry changes. Its return value is not used.
   /// </summary>
-  void ApplyNames(bool all){try{Engine.Name(prefix.Text,(int)start.Value,(int)digits.Value,format.SelectedIndex==1);var selected=all?entries:entries.Where(e=>e.Row.Selected).ToList();foreach(var e in selected)e.Prefix=prefix.Text.Trim();RebuildNames();status.Text=selected.Count+"장 이름 적용 · 원본 파일명은 유지됩니다.";}catch(Exception ex){System.Windows.Forms.MessageBox.Show(this,ex.Message,"이름 확인");}}
+  void ApplyNames(bool all){try{Engine.Name(prefix.Text,(int)start.Value,(int)digits.Value,format.SelectedIndex==1);var selected=all?entries:entries.Where(e=>e.Row.Selected).ToList();foreach(var e in selected)e.Prefix=prefix.Text.Trim();RebuildNames();status.Text=selected.Count+"장 이름 적용 · 원본 파일명은 유지됩니다.";}catch(Exception ex){MessageBox.Show(this,ex.Message,"이름 확인");}}
   void Remove(){foreach(Entry e in entries.Where(x => x.Row.Selected).ToList()){if(e.Result!=null)File.Delete(e.Result);grid.Rows.Remove(e.Row);entries.Remove(e);}RebuildNames();UpdateButtons();ShowPreview();}
   /// <summary>
   /// Moves the entry in both the list and the grid so their order stays the same. Numbering follows
@@ -150,7 +150,7 @@ namespace BeltaRel {
    // the files already copied and the folder are removed before the error is passed on, so no
    // partial export is left.
    string folder=Path.Combine(parent,"이노스이미지_"+DateTime.Now.ToString("yyyyMMdd_HHmmss")+"_"+Guid.NewGuid().ToString("N").Substring(0,6));Directory.CreateDirectory(folder);try{foreach(Entry e in saved)File.Copy(e.Result,Path.Combine(folder,e.OutputName),false);}catch{foreach(Entry e in saved){string p=Path.Combine(folder,e.OutputName);if(File.Exists(p))File.Delete(p);}Directory.Delete(folder);throw;}return folder;}
-  void SaveAll(){using(FolderBrowserDialog d=new FolderBrowserDialog{Description="결과를 저장할 위치 선택 · 새 하위 폴더에 저장합니다"}){if(d.ShowDialog(this)==DialogResult.OK)try{savedFolder=Export(d.SelectedPath);status.Text="저장 완료 · "+savedFolder;OpenUrl(savedFolder);}catch(Exception ex){System.Windows.Forms.MessageBox.Show(this,ex.Message,"저장 확인");}}}
+  void SaveAll(){using(FolderBrowserDialog d=new FolderBrowserDialog{Description="결과를 저장할 위치 선택 · 새 하위 폴더에 저장합니다"}){if(d.ShowDialog(this)==DialogResult.OK)try{savedFolder=Export(d.SelectedPath);status.Text="저장 완료 · "+savedFolder;OpenUrl(savedFolder);}catch(Exception ex){MessageBox.Show(this,ex.Message,"저장 확인");}}}
   /// <summary>
   /// Creates the token source when busy and disposes it when idle, so a non-null cancellation is
   /// the single "work in progress" flag that every handler checks. Re-enabling everything would
