@@ -1,13 +1,11 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using System.Collections.Generic;
 
 namespace BeltaRel
 {
@@ -128,7 +126,7 @@ namespace BeltaRel
                         }
                         // The background chooser is a private field, read by reflection; renaming
                         // it in CutoutEditor breaks this test at run time.
-                        ChoiceButton choice = (ChoiceButton)typeof(CutoutEditor).GetField("background", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(editor);
+                        ChoiceButton choice = (ChoiceButton)typeof(CutoutEditor).GetField("background", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor);
                         choice.SelectedIndex = 1;
                         using (Bitmap composite = editor.Export()) Check(composite.GetPixel(10, 10).ToArgb() == Color.White.ToArgb(), "white background composited");
                         editor.Close();
@@ -155,17 +153,17 @@ namespace BeltaRel
                 Check(naver.Size == new Size(1000, 1000), "naver square dimensions");
                 Check(naver.Bytes.Length <= options.Limit, "actual byte limit");
                 using (Bitmap source = Engine.Load(original))
-                using (Bitmap out1 = Engine.Render(source, options))
+                using (Bitmap fitted = Engine.Render(source, options))
                 {
                     // Fitting 400x200 into 1000x1000 gives a 1000x500 image with 250 pixels of
                     // padding above and below, so y 5 is white padding.
-                    Check(out1.GetPixel(500, 5).ToArgb() == Color.White.ToArgb(), "white padding retains image");
-                    Check(out1.GetPixel(500, 500).B > 200, "center retained");
+                    Check(fitted.GetPixel(500, 5).ToArgb() == Color.White.ToArgb(), "white padding retains image");
+                    Check(fitted.GetPixel(500, 500).B > 200, "center retained");
                 }
                 options.Crop = true;
                 using (Bitmap source = Engine.Load(original))
                 // Cropping brings the blue band to the top edge; white padding has R 255 there.
-                using (Bitmap out2 = Engine.Render(source, options)) Check(out2.GetPixel(500, 5).B > 200 && out2.GetPixel(500, 5).R < 60, "center crop fills square");
+                using (Bitmap cropped = Engine.Render(source, options)) Check(cropped.GetPixel(500, 5).B > 200 && cropped.GetPixel(500, 5).R < 60, "center crop fills square");
                 options.Width = 860;
                 options.Height = 0;
                 Converted custom = Engine.Convert(original, options, CancellationToken.None);
@@ -173,9 +171,9 @@ namespace BeltaRel
                 Check(custom.Size == new Size(860, 430), "860 detail keeps aspect ratio");
                 options.Height = 860;
                 options.Png = true;
-                Converted custompng = Engine.Convert(original, options, CancellationToken.None);
+                Converted customPng = Engine.Convert(original, options, CancellationToken.None);
                 // 137 (0x89) is the first byte of a PNG signature.
-                Check(custompng.Bytes[0] == 137 && custompng.Size == new Size(860, 860), "PNG and requested square");
+                Check(customPng.Bytes[0] == 137 && customPng.Size == new Size(860, 860), "PNG and requested square");
                 options.Limit = 10;
                 Fails(() => Engine.Convert(original, options, CancellationToken.None), "oversized PNG rejected");
                 options.Png = false;
@@ -205,44 +203,41 @@ namespace BeltaRel
                 File.WriteAllText(bad, "invalid image");
                 Fails(() => Engine.Load(bad), "invalid image rejected");
 
-                Action staleAction = null;
                 using (MainWindow form = new MainWindow(true))
                 {
                     form.Show();
-                    System.Windows.Forms.Application.DoEvents();
+                    Application.DoEvents();
                     Wait(form.AddPaths(new[] { original }));
                     Wait(form.ConvertBatch());
                     string exported = form.Export(root);
-                    string uiFile = System.IO.Path.Combine(exported, "main01.jpg");
-                    Check(System.IO.File.Exists(uiFile), "UI conversion exports numbered file");
-                    using (System.Drawing.Bitmap outBitmap = new System.Drawing.Bitmap(uiFile))
-                        Check(outBitmap.Size == new System.Drawing.Size(1000, 1000), "export image dimensions");
-                    ChoiceButton presets = (ChoiceButton)typeof(MainWindow).GetField("presets", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(form);
+                    string uiFile = Path.Combine(exported, "main01.jpg");
+                    Check(File.Exists(uiFile), "UI conversion exports numbered file");
+                    using (Bitmap outBitmap = new Bitmap(uiFile))
+                        Check(outBitmap.Size == new Size(1000, 1000), "export image dimensions");
+                    ChoiceButton presets = (ChoiceButton)typeof(MainWindow).GetField("presets", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
                     presets.SelectedIndex = 1;
-                    staleAction = () => form.Export(root);
                     // Changing the preset after converting makes the converted results out of
                     // date, so exporting them must throw until conversion runs again.
-                    Fails(staleAction, "settings change invalidates stale results");
+                    Fails(() => form.Export(root), "settings change invalidates stale results");
                     Wait(form.ConvertBatch());
                     form.Size = form.MinimumSize;
-                    System.Windows.Forms.Application.DoEvents();
-                    using (System.Drawing.Bitmap shot = new System.Drawing.Bitmap(form.Width, form.Height)) { form.DrawToBitmap(shot, new System.Drawing.Rectangle(0,0,form.Width,form.Height)); shot.Save(System.IO.Path.Combine(folder,"main.png")); }
-                    string second = System.IO.Path.Combine(root, "제품2.png"), third = System.IO.Path.Combine(root, "제품3.png");
-                    System.IO.File.Copy(original, second); System.IO.File.Copy(original, third);
+                    Application.DoEvents();
+                    using (Bitmap shot = new Bitmap(form.Width, form.Height)) { form.DrawToBitmap(shot, new Rectangle(0,0,form.Width,form.Height)); shot.Save(Path.Combine(folder,"main.png")); }
+                    string second = Path.Combine(root, "제품2.png"), third = Path.Combine(root, "제품3.png");
+                    File.Copy(original, second); File.Copy(original, third);
                     Wait(form.AddPaths(new[]{second,third}));
-                    var grid = (System.Windows.Forms.DataGridView)typeof(MainWindow).GetField("grid", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(form);
-                    var prefix = (System.Windows.Forms.ComboBox)typeof(MainWindow).GetField("prefix", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).GetValue(form);
+                    var grid = (DataGridView)typeof(MainWindow).GetField("grid", BindingFlags.Instance|BindingFlags.NonPublic).GetValue(form);
+                    var prefix = (ComboBox)typeof(MainWindow).GetField("prefix", BindingFlags.Instance|BindingFlags.NonPublic).GetValue(form);
                     // Only the third row gets the "sub" prefix; main and sub are numbered
                     // separately, giving main01, main02 and sub01.
                     grid.ClearSelection(); grid.Rows[2].Selected=true; prefix.Text="sub";
-                    var apply = typeof(MainWindow).GetMethod("ApplyNames", System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic);
+                    var apply = typeof(MainWindow).GetMethod("ApplyNames", BindingFlags.Instance|BindingFlags.NonPublic);
                     apply.Invoke(form, new object[]{false}); Wait(form.ConvertBatch());
                     string directory=form.Export(root);
-                    Check(System.IO.File.Exists(System.IO.Path.Combine(directory,"main01.jpg")) && System.IO.File.Exists(System.IO.Path.Combine(directory,"main02.jpg")) && System.IO.File.Exists(System.IO.Path.Combine(directory,"sub01.jpg")), "independent main/sub numbering through real export");
+                    Check(File.Exists(Path.Combine(directory,"main01.jpg")) && File.Exists(Path.Combine(directory,"main02.jpg")) && File.Exists(Path.Combine(directory,"sub01.jpg")), "independent main/sub numbering through real export");
                     form.Close();
                 }
 
-                Action bigAction;
                 using (ImageDocument document = new ImageDocument(Engine.Load(original)))
                 {
                     document.ResizeImage(800, 400);
@@ -263,10 +258,8 @@ namespace BeltaRel
                     Check(document.Dirty, "edit marks dirty");
                     document.Save(Path.Combine(root, "편집 결과.jpg"), true);
                     Check(File.Exists(Path.Combine(root, "편집 결과.jpg")), "JPEG save");
-                    // 30000x30000 is rejected before allocation; the lambda is kept outside so the
-                    // document is still alive when it runs.
-                    bigAction = () => document.ResizeImage(30000, 30000);
-                    Fails(bigAction, "oversized resize rejected");
+                    // 30000x30000 is rejected before allocation.
+                    Fails(() => document.ResizeImage(30000, 30000), "oversized resize rejected");
                 }
 
                 using (Bitmap source = new Bitmap(100, 80))
